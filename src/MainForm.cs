@@ -40,19 +40,27 @@ namespace TalmeTro
             CheckJava();
             CheckRedis();
             CheckWireshark();
-            InformationLabel.BeginInvoke(new MethodInvoker(() =>
+            // The installation goes on only when Java and Redis are installed too.
+            bool dependenciesInstalled = IsJavaInstalled() && IsRedisInstalled();
+            if (dependenciesInstalled)
             {
-                InformationLabel.Text = "Installation will continue...";
-            }));
+                InformationLabel.BeginInvoke(new MethodInvoker(() =>
+                {
+                    InformationLabel.Text = "Installation will continue...";
+                }));
+                // UI update delay, so the message is seen before the exit
+                System.Threading.Thread.Sleep(1000);
+            }
 
-            // Ends the whole process, form included, once every check has run.
-            System.Environment.Exit(0);
+            // Ends the whole process, form included, once every check has run; exit code 1 stops
+            // the installation.
+            System.Environment.Exit(dependenciesInstalled ? 0 : 1);
         }
 
         private void CheckJava()
         {
-            // Java and Redis are checked only once; a FAIL is just shown and does not hold up the
-            // exit.
+            // Java and Redis are checked once here; a FAIL does not hold up the exit, but the exit
+            // code is 1 unless both are installed by then.
             if (IsJavaInstalled())
             {
                 // This runs on the worker thread, so label changes are handed to the UI thread.
@@ -133,7 +141,10 @@ namespace TalmeTro
         private bool IsJavaInstalled()
         {
             // Only the key's presence counts; no version is read.
-            return (Registry.LocalMachine.OpenSubKey(m_JavaRegistryKey) != null);
+            using (RegistryKey javaKey = Registry.LocalMachine.OpenSubKey(m_JavaRegistryKey))
+            {
+                return (javaKey != null);
+            }
         }
 
         private bool IsRedisInstalled()

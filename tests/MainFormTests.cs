@@ -130,9 +130,17 @@ namespace TalmeTro.Tests
         }
 
         [Fact]
-        public void Program_RunsUntilTsharkExists_ThenExitsWithZero()
+        public void Program_RunsUntilTsharkExists_ThenExitsWithZeroOnlyWhenJavaAndRedisAreInstalled()
         {
+            Assert.Equal(1, RunUntilTsharkExists(NewFolder()));
             string folder = NewFolder();
+            File.Create(Path.Combine(folder, @"\Redis\redis-service.exe")).Dispose();
+            Directory.CreateDirectory(Path.Combine(folder, "registry", "LocalMachine", "software", "javasoft", "java runtime environment"));
+            Assert.Equal(0, RunUntilTsharkExists(folder));
+        }
+
+        private static int RunUntilTsharkExists(string folder)
+        {
             var start = new ProcessStartInfo("mono", "\"" + typeof(MainForm).Assembly.Location + "\"")
             {
                 WorkingDirectory = folder,
@@ -146,7 +154,7 @@ namespace TalmeTro.Tests
                     Assert.False(program.WaitForExit(3000));
                     File.Create(Path.Combine(folder, @"\Wireshark\tshark.exe")).Dispose();
                     Assert.True(program.WaitForExit(30000));
-                    Assert.Equal(0, program.ExitCode);
+                    return program.ExitCode;
                 }
                 finally
                 {
