@@ -26,14 +26,14 @@ namespace TalmeTro
         public MainForm()
         {
             InitializeComponent();
-            m_CheckThread = new Thread(CheckDepedendencyWorker);
+            m_CheckThread = new Thread(CheckDependencyWorker);
             // A background thread does not keep the process alive if the form is closed while it
             // waits.
             m_CheckThread.IsBackground = true;
             m_CheckThread.Start();
         }
 
-        private void CheckDepedendencyWorker()
+        private void CheckDependencyWorker()
         {
             // UI update delay for the begin invoke
             System.Threading.Thread.Sleep(1000);
